@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace GetStandings {
+    
+    public partial class App : Application {
+    }
+}
