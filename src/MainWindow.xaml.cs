@@ -204,23 +204,6 @@ namespace GetStandings
                 if (File.Exists(localStandingsPath)) {
                     IsRunning = true;
 
-                    Message = "Locating standings file on FTP server";
-
-                    // The live page is renamed to the backup name before uploading, so if the
-                    // upload later fails the site has no standings file under its live name until
-                    // a later run succeeds.
-                    if (Ftp.FileExists(ftpStandingsPath, ftpUserName, ftpPassword)) {
-                        Message = "Locating backup file on FTP server.";
-                        if (Ftp.FileExists(ftpSaveFilePath, ftpUserName, ftpPassword)) {
-                            Message = "Deleting backup file on FTP server.";
-                            Ftp.DeleteFile(ftpSaveFilePath, ftpUserName, ftpPassword);
-                        }
-                        Message = string.Format("Renaming standings file to {0} on FTP server.", Path.GetFileName(ftpSaveFilePath));
-                        // The rename target is a bare file name, so the backup stays in the same
-                        // server folder as the live page.
-                        Ftp.RenameFile(ftpStandingsPath, Path.GetFileName(ftpSaveFilePath), ftpUserName, ftpPassword);
-                    }
-
                     Message = "Locating temp file on FTP server.";
                     // A temp file left by an earlier failed run is removed first, so the upload
                     // writes to a fresh file.
@@ -235,6 +218,24 @@ namespace GetStandings
                     } else if ((Message = "Locating temp file on FTP server.") == null || !Ftp.FileExists(ftpTempFilePath, ftpUserName, ftpPassword)) {
                         Message = "Unable to locate temp file on FTP server.";
                     } else {
+                        Message = "Locating standings file on FTP server";
+
+                        // The live page is renamed to the backup name only once the temp file has
+                        // been uploaded and found, and is renamed back if the temp file can't take
+                        // its place, so the site keeps a standings file under its live name.
+                        bool isBackedUp = false;
+                        if (Ftp.FileExists(ftpStandingsPath, ftpUserName, ftpPassword)) {
+                            Message = "Locating backup file on FTP server.";
+                            if (Ftp.FileExists(ftpSaveFilePath, ftpUserName, ftpPassword)) {
+                                Message = "Deleting backup file on FTP server.";
+                                Ftp.DeleteFile(ftpSaveFilePath, ftpUserName, ftpPassword);
+                            }
+                            Message = string.Format("Renaming standings file to {0} on FTP server.", Path.GetFileName(ftpSaveFilePath));
+                            // The rename target is a bare file name, so the backup stays in the same
+                            // server folder as the live page.
+                            isBackedUp = Ftp.RenameFile(ftpStandingsPath, Path.GetFileName(ftpSaveFilePath), ftpUserName, ftpPassword);
+                        }
+
                         Message = "Locating old standings file on FTP server.";
                         if (Ftp.FileExists(ftpStandingsPath, ftpUserName, ftpPassword)) {
                             Message = "Deleting old standings file on FTP server.";
@@ -247,6 +248,7 @@ namespace GetStandings
                         // content under the temp name.
                         if (!Ftp.RenameFile(ftpTempFilePath, Path.GetFileName(ftpStandingsPath), ftpUserName, ftpPassword)) {
                             Message = "Renaming temp file on FTP server failed.";
+                            if (isBackedUp) Ftp.RenameFile(ftpSaveFilePath, Path.GetFileName(ftpStandingsPath), ftpUserName, ftpPassword);
                         } else {
                             Message = string.Format("Uploaded standings file now available on FTP server as {0}.", Path.GetFileName(ftpStandingsPath));
                         }
