@@ -183,9 +183,9 @@ namespace GetStandings
             Debug.Assert(filePath != null);
             Debug.Assert(fileText != null);
 
-            // The file is overwritten each time, and ASCII encoding turns any non-ASCII character
-            // into a question mark.
-            using (var streamWriter = new StreamWriter(filePath, false, Encoding.ASCII)) {
+            // The file is overwritten each time, in UTF-8 with a byte order mark so that browsers
+            // read any non-ASCII character as written.
+            using (var streamWriter = new StreamWriter(filePath, false, Encoding.UTF8)) {
                 streamWriter.Write(fileText);
             }
             Debug.Assert(File.Exists(filePath));
