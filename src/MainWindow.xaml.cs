@@ -274,8 +274,8 @@ namespace GetStandings
         }
 
         #endregion
+        #endregion
     }
-    #endregion
 
     public class BrowserBehavior
     {
