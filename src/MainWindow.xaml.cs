@@ -305,12 +305,12 @@ namespace GetStandings
             {
                 // Must not be empty or the Dispose method hangs randomly; null, non-string and
                 // empty values all show this placeholder instead.
-                var html = "&nbsp;";    // Must not be empty or the Dispose method hangs randomly.
-                if (e.NewValue != null && e.NewValue is string) {
+                var html = "&nbsp;";
+                if (e.NewValue is string) {
                     var newHtml = e.NewValue as string;
                     if (!string.IsNullOrEmpty(newHtml)) html = newHtml;
                 }
-                webBrowser.NavigateToString(string.IsNullOrEmpty(html) ? "&nbsp;" : html);
+                webBrowser.NavigateToString(html);
             }
         }
     }
